@@ -1,0 +1,7 @@
+namespace SmartGanttConfiguration;
+
+public enum FileType
+{
+    File,
+    Folder
+}
