@@ -45,7 +45,7 @@ public partial class Program
             var current = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             Directory.SetCurrentDirectory(current.FullName);
             SolutionDir = current.Parent;
-            SmartGanttDir = new DirectoryInfo(@$"{SolutionDir}\SmartGantt\publish");
+            SmartGanttDir = new DirectoryInfo(Path.Combine(SolutionDir.FullName, "SmartGantt", "publish"));
             SmartGanttDirFullName = SmartGanttDir.FullName;
             Logger.Info($"Current Directory : {current}");
 
@@ -132,7 +132,7 @@ public partial class Program
             UpdateExclusionDirectories = launcherConfiguration.UpdateExclusionDirectories.ToList();
             UploadApi = string.Format(launcherConfiguration.Apis.Upload, launcherConfiguration.UpdateServer, "{0}");
             Logger.Info("Update Server " + launcherConfiguration.UpdateServer);
-            configFileName = $"{currentPath}\\SystemConfiguration.json";
+            configFileName = Path.Combine(currentPath, "SystemConfiguration.json");
         }
         catch (Exception ex)
         {
@@ -144,7 +144,7 @@ public partial class Program
     
     public static void Delete()
     {
-        foreach (var fileType in FileTypes)
+        foreach (var fileType in FileTypes.Where(type => GetFile(type) != string.Empty))
         {
             File.Delete(GetFile(fileType));
         }
@@ -157,7 +157,7 @@ public partial class Program
             throw new Exception(SmartGanttDirFullName + " The path was not found.");
         }
 
-        portableFileName = @$".\{PortableName}_{DateTime.Now:yyyyMMdd}.zip";
+        portableFileName = $"{PortableName}_{DateTime.Now:yyyyMMdd}.zip";
         Logger.Info("    zip " + portableFileName);
         if (File.Exists(portableFileName))
         {
@@ -173,7 +173,7 @@ public partial class Program
         {
             throw new Exception(SmartGanttDirFullName + " The path was not found.");
         }
-        var updateDir = new DirectoryInfo(SmartGanttDirFullName + @$"\{UpdateName}");
+        var updateDir = new DirectoryInfo(Path.Combine(SmartGanttDirFullName, UpdateName));
         if (updateDir.Exists)
         {
             updateDir.Delete(true);
@@ -189,9 +189,9 @@ public partial class Program
             PartialUpdate(updateDir);
         }
 
-        GanttVersion = new Version(File.ReadAllText(SmartGanttDirFullName + @"\version.txt"));
+        GanttVersion = new Version(File.ReadAllText(Path.Combine(SmartGanttDirFullName, "version.txt")));
         Logger.Info($"    SmartGantt Version : {GanttVersion}");
-        updateFileName = @$".\{UpdateName}_{GanttVersion}_{DateTime.Now:yyyyMMdd}.zip";
+        updateFileName = $"{UpdateName}_{GanttVersion}_{DateTime.Now:yyyyMMdd}.zip";
         if (File.Exists(updateFileName))
         {
             File.Delete(updateFileName);
@@ -202,7 +202,7 @@ public partial class Program
 
     public static void AllUpdate()
     {
-        CopyDirectoryAndFiles(SmartGanttDir, SmartGanttDirFullName + @$"\{UpdateName}");
+        CopyDirectoryAndFiles(SmartGanttDir, Path.Combine(SmartGanttDirFullName, UpdateName));
         CopyLauncherFile();
     }
 
@@ -212,8 +212,8 @@ public partial class Program
         {
             return;
         }
-        var source = AppDomain.CurrentDomain.BaseDirectory + @"\SmartGanttLauncher.exe";
-        var dest = SmartGanttDirFullName + @$"\{UpdateName}\SmartGanttLauncher.exe";
+        var source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SmartGanttLauncher.exe");
+        var dest = Path.Combine(SmartGanttDirFullName, UpdateName, "SmartGanttLauncher.exe");
         if (File.Exists(source))
         {
             try
@@ -266,14 +266,14 @@ public partial class Program
     {
         foreach (var file in UpdateFiles)
         {
-            if (file.Contains('\\'))
+            if (file.Contains(Path.DirectorySeparatorChar))
             {
-                var parentPath = file.Substring(0, file.IndexOf("\\", StringComparison.Ordinal));
+                var parentPath = file.Substring(0, file.IndexOf(Path.DirectorySeparatorChar));
                 updateDir.CreateSubdirectory(parentPath);
             }
             
-            var source = SmartGanttDirFullName + @"\" + file;
-            var dest = updateDir.FullName + @"\" + file;
+            var source = Path.Combine(SmartGanttDirFullName, file);
+            var dest = Path.Combine(updateDir.FullName, file);
             if (File.Exists(dest))
             {
                 File.Delete(dest);
@@ -288,9 +288,9 @@ public partial class Program
 
     public static void MakeInstaller()
     {
-        if (File.Exists(@".\Release.7z"))
+        if (File.Exists("Release.7z"))
         {
-            File.Delete(@".\Release.7z");
+            File.Delete("Release.7z");
         }
         Logger.Info("    Release.7z");
         var files = string.Empty;
@@ -328,8 +328,8 @@ public partial class Program
             WindowStyle = ProcessWindowStyle.Hidden
         }, "Error creating installer");
 
-        installerFileName = @$".\{InstallerName}_{DateTime.Now:yyyyMMdd}.exe";
-        File.Delete(@".\Release.7z");
+        installerFileName = $"{InstallerName}_{DateTime.Now:yyyyMMdd}.exe";
+        File.Delete("Release.7z");
     }
 
     public static void StartProcess(ProcessStartInfo info, string message)
