@@ -10,7 +10,7 @@ namespace MakeInstaller;
 public partial class Program
 {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-    private static readonly string DiscordWebhookUrl = "https://discord.com/api/webhooks/YOUR_WEBHOOK_ID/YOUR_WEBHOOK_TOKEN";
+    private static readonly string DiscordWebhookUrl = Environment.GetEnvironmentVariable("DISCORD_WEBHOOK_URL") ?? "https://discord.com/api/webhooks/YOUR_WEBHOOK_ID/YOUR_WEBHOOK_TOKEN";
     public static readonly string InstallerName = "스마트간트";
     public static readonly string PortableName = "스마트간트_Portable";
     public static readonly string UpdateName = "update";

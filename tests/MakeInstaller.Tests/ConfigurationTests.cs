@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MakeInstaller.Tests;
 
-public class JobTests
+public class ConfigurationTests
 {
     private static readonly string ConfigurationDir = Path.Combine(AppContext.BaseDirectory, "Configuration");
 
