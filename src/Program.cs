@@ -107,6 +107,7 @@ public partial class Program
             }
             
             Console.ForegroundColor = defaultColor;
+            Environment.ExitCode = 1;
         }
     }
 
@@ -144,7 +145,7 @@ public partial class Program
     
     public static void Delete()
     {
-        foreach (var fileType in FileTypes.Where(type => GetFile(type) != string.Empty))
+        foreach (var fileType in FileTypes.Where(type => type != "config" && GetFile(type) != string.Empty))
         {
             File.Delete(GetFile(fileType));
         }
@@ -250,7 +251,7 @@ public partial class Program
         foreach (DirectoryInfo subDir in sourceDirInfo.GetDirectories())
         {
             var subDirName = Path.Combine(destinationPath, subDir.Name);
-            if (UpdateExclusionDirectories.Contains(subDir.Name, StringComparer.OrdinalIgnoreCase))
+            if (UpdateExclusionDirectories.Contains(subDir.Name, StringComparer.OrdinalIgnoreCase) || subDir.FullName == destinationPath)
             {
                 continue;
             }
@@ -268,7 +269,7 @@ public partial class Program
         {
             if (file.Contains(Path.DirectorySeparatorChar))
             {
-                var parentPath = file.Substring(0, file.IndexOf(Path.DirectorySeparatorChar));
+                var parentPath = file.Substring(0, file.LastIndexOf(Path.DirectorySeparatorChar));
                 updateDir.CreateSubdirectory(parentPath);
             }
             
@@ -380,9 +381,7 @@ public partial class Program
             return true;
         }
 
-        const System.Net.Security.SslPolicyErrors allowed =
-            System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors;
-        return (sslPolicyErrors & ~allowed) == 0;
+        return false;
     }
 
     public static void UploadFile(string url, string file, bool addTag)

@@ -75,6 +75,7 @@ public class PackagingTests
     {
         MakeSolution();
         Program.IsAllUpdate = Program.IsLauncherUpdate = true;
+        Program.UpdateExclusionDirectories = ["logs"];
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "SmartGanttLauncher.exe"), "launcher");
 
         Program.UpdateZip();
@@ -87,13 +88,15 @@ public class PackagingTests
     [Fact]
     public void UpdateZip_PartialUpdateHoldsOnlyTheListedFiles()
     {
-        MakeSolution();
+        var publish = MakeSolution();
+        Directory.CreateDirectory(Path.Combine(publish, "lib", "x"));
+        File.WriteAllText(Path.Combine(publish, "lib", "x", "b.dll"), "b");
         Program.IsAllUpdate = false;
-        Program.UpdateFiles = ["SmartGantt.exe", Path.Combine("lib", "a.dll")];
+        Program.UpdateFiles = ["SmartGantt.exe", Path.Combine("lib", "x", "b.dll")];
 
         Program.UpdateZip();
 
-        Assert.Equal(["SmartGantt.exe", "lib/a.dll"], Entries(Program.updateFileName));
+        Assert.Equal(["SmartGantt.exe", "lib/x/b.dll"], Entries(Program.updateFileName));
     }
 
     [Fact]

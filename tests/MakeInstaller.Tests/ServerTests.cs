@@ -1,25 +1,40 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Xunit;
 
 namespace MakeInstaller.Tests;
 
-// Starts the stand-in update server and webhook (stubs/UpdateServer) on 127.0.0.1 for the tests, and stops it after.
+// Starts the stand-in update server and webhook (stubs/UpdateServer) on 127.0.0.1 for the tests, over http and over https
+// with a self-signed certificate that this machine doesn't trust, and stops it after.
 public sealed class UpdateServerFixture : IDisposable
 {
     public readonly string Folder = Directory.CreateTempSubdirectory().FullName;
-    public readonly string Address;
+    public readonly string Address = $"http://127.0.0.1:{FreePort()}";
+    public readonly string HttpsAddress = $"https://127.0.0.1:{FreePort()}";
     private readonly Process _server;
 
-    public UpdateServerFixture()
+    private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        Address = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        _server = Process.Start("dotnet", [Path.Combine(AppContext.BaseDirectory, "UpdateServer.dll"), Folder, "--urls", Address]);
+        return port;
+    }
+
+    public UpdateServerFixture()
+    {
+        var request = new CertificateRequest("CN=127.0.0.1", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        var certificate = Path.Combine(Folder, "server.pfx");
+        File.WriteAllBytes(certificate, request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)).Export(X509ContentType.Pfx));
+        _server = Process.Start("dotnet", [Path.Combine(AppContext.BaseDirectory, "UpdateServer.dll"), Folder, "--urls", $"{Address};{HttpsAddress}", "--Kestrel:Certificates:Default:Path=" + certificate]);
         using var client = new HttpClient();
         for (var tries = 0; ; tries++)
         {
@@ -95,7 +110,12 @@ public class ServerTests(UpdateServerFixture server) : IClassFixture<UpdateServe
         var ex = Assert.Throws<Exception>(() => Program.DeleteFile(url, new Version(9, 9, 9)));
         Assert.Equal("update 9.9.9 is not on the server.", ex.Message);
 
-        ex = Assert.Throws<Exception>(() => Program.UploadFile("http://127.0.0.1:9/api/upload/update", Path.Combine(AppContext.BaseDirectory, "installconfig.txt"), false));
+        var file = Path.Combine(AppContext.BaseDirectory, "installconfig.txt");
+        ex = Assert.Throws<Exception>(() => Program.UploadFile("http://127.0.0.1:9/api/upload/update", file, false));
+        Assert.Equal("The update failed, please check the update server address.", ex.Message);
+
+        Program.UseCertificate = true;
+        ex = Assert.Throws<Exception>(() => Program.UploadFile(server.HttpsAddress + "/api/upload/update", file, false));
         Assert.Equal("The update failed, please check the update server address.", ex.Message);
     }
 
