@@ -14,7 +14,7 @@ public partial class Program
             };
             if (UseCertificate)
             {
-                client.RemoteCertificateValidationCallback = AcceptSelfSignedUpdateServer;
+                client.RemoteCertificateValidationCallback = ValidateUpdateServerCertificate;
             }
             var jsonObject = GetJsonObjectCollection(client.Execute(new RestRequest(Method.GET)));
             if (!IsFinished(jsonObject))

@@ -370,7 +370,7 @@ public partial class Program
         return programType.GetField(fileType + "FileName", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)?.GetValue(programType)?.ToString() ?? "";
     }
     
-    private static bool AcceptSelfSignedUpdateServer(
+    private static bool ValidateUpdateServerCertificate(
         object sender,
         System.Security.Cryptography.X509Certificates.X509Certificate? certificate,
         System.Security.Cryptography.X509Certificates.X509Chain? chain,
@@ -395,7 +395,7 @@ public partial class Program
             };
             if (UseCertificate)
             {
-                client.RemoteCertificateValidationCallback = AcceptSelfSignedUpdateServer;
+                client.RemoteCertificateValidationCallback = ValidateUpdateServerCertificate;
             }
             var request = new RestRequest(Method.POST);
             request.AddFile("file", file);
@@ -447,7 +447,7 @@ public partial class Program
         };
         if (UseCertificate)
         {
-            client.RemoteCertificateValidationCallback = AcceptSelfSignedUpdateServer;
+            client.RemoteCertificateValidationCallback = ValidateUpdateServerCertificate;
         }
         var request = new RestRequest(Method.DELETE);
         var response = client.Execute(request);
