@@ -235,9 +235,8 @@ public partial class Program
         {
             throw new Exception($"{sourceDirInfo} The path was not found.");
         }
-        var sourceDirectory = sourceDirInfo.GetFiles();
 
-        foreach (FileInfo file in sourceDirectory)
+        foreach (FileInfo file in sourceDirInfo.GetFiles())
         {
             var sourceFileName = file.Name;
             if (UpdateExclusionFiles.Contains(sourceFileName, StringComparer.OrdinalIgnoreCase))
