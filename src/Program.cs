@@ -294,9 +294,8 @@ public partial class Program
         }
         Logger.Info("    Release.7z");
         var files = string.Empty;
-        for (var i = 0; i < InstallPairs.Count; i++)
+        foreach (var (key, value) in InstallPairs)
         {
-            var (key, value) = InstallPairs.ElementAt(i);
             if (value == FileType.Folder)
             {
                 if (!Directory.Exists(key))
