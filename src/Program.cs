@@ -69,7 +69,7 @@ public partial class Program
             
             Logger.Info("Normal shutdown");
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Console.ForegroundColor = ConsoleColor.Red;
             Logger.Error("ERROR");
